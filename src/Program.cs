@@ -47,6 +47,7 @@ namespace valbevo
             { "name","o","", "reference" },
             { "ref","o", "0","reference no." },
             { "site","o","","Site ID" },
+            { "type","o","","service type" },
             { "command","o","***","command file path contents eg- ref=192|to=0400000000|message=Confirming your booking ...|" }
         };
 
