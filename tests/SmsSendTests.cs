@@ -1,13 +1,45 @@
 using Library;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
-public class SmsSendTests
+public class SmsSendTests : IDisposable
 {
     readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "interface")).Parent.FullName;
+    Process portal;
+    int port;
+
+    // Starts the portal's stand-in, stubs/portal.py, on a free port; Run then reaches it as the HTTP proxy.
+    void StartPortal()
+    {
+        string root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "portal.py")))
+            root = Path.GetDirectoryName(root);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        portal = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(root, "stubs", "portal.py") + "\" " + port + " \"" + Path.Combine(dir, "outbox.txt") + "\"") { UseShellExecute = false });
+        for (int i = 0; ; i++)
+            try { new TcpClient("127.0.0.1", port).Close(); return; }
+            catch (SocketException) when (i < 100) { System.Threading.Thread.Sleep(100); }
+    }
+
+    public void Dispose()
+    {
+        if (portal != null)
+            portal.Kill();
+    }
+
+    JObject[] Outbox()
+    {
+        return File.ReadAllLines(Path.Combine(dir, "outbox.txt")).Select(JObject.Parse).ToArray();
+    }
 
     // Runs sms-send.exe as a user does: under mono, with MONO_IOMAP=all and path= a folder holding interface/.
     int Run(out string output, params string[] args)
@@ -15,6 +47,8 @@ public class SmsSendTests
         var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sms-send.exe") + "\" \"path=" + dir + "\" "
             + string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true };
         start.EnvironmentVariables["MONO_IOMAP"] = "all";
+        if (portal != null)
+            start.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + port;
         using (var run = Process.Start(start))
         {
             output = run.StandardOutput.ReadToEnd();
@@ -60,5 +94,30 @@ public class SmsSendTests
         Assert.Equal("Total=5", p["message"]);
         Assert.Equal("0", p["ref"]);
         Assert.Contains("colour", p["error"]);
+    }
+
+    [Fact]
+    public void SendsOneMessageThroughTheGateway()
+    {
+        StartPortal();
+        Assert.Equal(1, Run(out _, "id=office", "to=(0400) 123-456", "message=Your booking is confirmed", "ref=192", "name=Smith", "site=3", "returnphone=0299990000", "returnemail=desk@example.org"));
+        var sent = Outbox().Single();
+        Assert.Equal("0400123456", (string)sent["toPhone"]);
+        Assert.Equal("Your booking is confirmed", (string)sent["text"]);
+        Assert.Equal(new[] { "192", "Smith", "3", "0299990000", "desk@example.org" }, new[] { "reference", "name", "site", "fromPhone", "email" }.Select(k => (string)sent[k]));
+        Assert.Contains("|result=1|meaning=Success {1}|", Result(192));
+    }
+
+    [Fact]
+    public void BackupTakesWhatTheGatewayRefuses()
+    {
+        StartPortal();
+        Assert.Equal(1, Run(out _, "id=office", "to=04ab", "message=Hello", "ref=5"));
+        var sent = Outbox().Single();
+        Assert.Equal(new[] { "sms:04ab", "Hello", "True" }, new[] { "message", "text", "backup" }.Select(k => (string)sent[k]));
+        Assert.Contains("|result=1|meaning=Success {1}|", Result(5));
+
+        Assert.Equal(1003 % 256, Run(out _, "id=office", "to=0400123456", "message=", "ref=6"));
+        Assert.Contains("|result=1003|meaning=backup: no text to send|", Result(6));
     }
 }
