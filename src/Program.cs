@@ -132,8 +132,8 @@ namespace valbevo
                         string[] z2 = inputline.Substring(1).Split('|');
                         for (int j = 0; j < z2.Length; j++)
                         {
-                            // Only the text between the first and second '=' is kept as the value.
-                            string[] z3 = z2[j].Split('=');
+                            // All that follows the first '=' is the value.
+                            string[] z3 = z2[j].Split(new[] { '=' }, 2);
                             if (z3.Length > 1)
                                 p[z3[0]] = z3[1];
                         }

@@ -120,4 +120,16 @@ public class SmsSendTests : IDisposable
         Assert.Equal(1003 % 256, Run(out _, "id=office", "to=0400123456", "message=", "ref=6"));
         Assert.Contains("|result=1003|meaning=backup: no text to send|", Result(6));
     }
+
+    [Fact]
+    public void BatchSendsEachRecordWhole()
+    {
+        StartPortal();
+        string file = Path.Combine(dir, "batch.txt");
+        File.WriteAllLines(file, new[] { "|ref=201|to=0400111222|message=Total=5 today|", "and more tomorrow", "|ref=202|to=0400333444|message=See you|" });
+        Assert.Equal(1, Run(out _, "id=office", "command=" + file));
+        Assert.Equal(new[] { "Total=5 today\nand more tomorrow", "See you" }, Outbox().Select(m => (string)m["text"]));
+        Assert.Contains("|result=1|", Result(201));
+        Assert.Contains("|result=1|", Result(202));
+    }
 }
