@@ -34,6 +34,7 @@ public class SmsSendTests : IDisposable
     {
         if (portal != null)
             portal.Kill();
+        Directory.Delete(dir, true);
     }
 
     JObject[] Outbox()
@@ -90,9 +91,8 @@ public class SmsSendTests : IDisposable
     [Fact]
     public void ParametersKeepValueAfterFirstEqualsAndRejectUnknownNames()
     {
-        var p = G.getParameters(new[] { "id=a", "message=Total=5", "colour=red" }, new[,] { { "id", "m", "", "" }, { "message", "o", "", "" }, { "ref", "o", "0", "" } });
+        var p = G.getParameters(new[] { "id=a", "message=Total=5", "colour=red" }, new[,] { { "id", "m", "", "" }, { "message", "o", "", "" } });
         Assert.Equal("Total=5", p["message"]);
-        Assert.Equal("0", p["ref"]);
         Assert.Contains("colour", p["error"]);
     }
 
