@@ -60,7 +60,7 @@ namespace valbevo
             string username = "";
             string password = "";
             string type = "";
-            string linuxpath = "";
+            string commandFile = "";
             reference = "0";
             string from = "";
 
@@ -73,14 +73,14 @@ namespace valbevo
             if (p.ContainsKey("help"))
             {
                 g.help(parameters);
-                WriteIni(0, "success");
+                WriteResult(0, "success");
                 return 0;
             }
             if (p.ContainsKey("error"))
             {
                 g.WriteLog("Error: " + p["error"]);
                 g.help(parameters);
-                WriteIni(500, p["error"]);
+                WriteResult(500, p["error"]);
                 return 0;
             }
             g.write_header(password, p);
@@ -96,19 +96,19 @@ namespace valbevo
             to = p["to"].Trim();
             
            
-            linuxpath = p["command"];
+            commandFile = p["command"];
             // "***" is the default, meaning no command file was given.
-            if (linuxpath != "***")
+            if (commandFile != "***")
             {
-                if (!File.Exists(linuxpath))
+                if (!File.Exists(commandFile))
                 {
-                    WriteIni(501, "File " + linuxpath + " does not exist");
+                    WriteResult(501, "File " + commandFile + " does not exist");
                     return 0;
                 }
-                StreamReader reader = new StreamReader(File.Open(linuxpath, FileMode.Open));
+                StreamReader reader = new StreamReader(File.Open(commandFile, FileMode.Open));
                 
-                // From here linuxpath only marks that a parsed record is waiting to be sent.
-                linuxpath = "";
+                // From here commandFile only marks that a parsed record is waiting to be sent.
+                commandFile = "";
                 // After the loop the waiting record is sent; a file with no "|ref" lines still
                 // sends once, using the command-line values plus any lines appended.
                 while (!reader.EndOfStream)
@@ -123,19 +123,19 @@ namespace valbevo
                     else
                     {
                         //send the last one.
-                        if (linuxpath != "")
+                        if (commandFile != "")
                         {
                             doSend(type, username, password, to, from, message, name, site, reference);
-                            linuxpath = "";
+                            commandFile = "";
                         }
                         // Substring(1) drops the leading pipe so the first field is "ref=...".
-                        string[] z2 = inputline.Substring(1).Split('|');
-                        for (int j = 0; j < z2.Length; j++)
+                        string[] fields = inputline.Substring(1).Split('|');
+                        for (int j = 0; j < fields.Length; j++)
                         {
                             // All that follows the first '=' is the value.
-                            string[] z3 = z2[j].Split(new[] { '=' }, 2);
-                            if (z3.Length > 1)
-                                p[z3[0]] = z3[1];
+                            string[] pair = fields[j].Split(new[] { '=' }, 2);
+                            if (pair.Length > 1)
+                                p[pair[0]] = pair[1];
                         }
                         // Keys are written into the shared dictionary, so a key a record leaves
                         // out keeps the previous record's value.
@@ -149,7 +149,7 @@ namespace valbevo
                         
                         site = p["site"];
                         to = p["to"].Trim();
-                        linuxpath = p["command"];
+                        commandFile = p["command"];
                         name = p["name"];
 
                     }
@@ -233,7 +233,7 @@ namespace valbevo
             // Only status "0" counts as success.
             if (r.status == "0")
             {
-                WriteIni(1, "Success {" + r.id + "}");
+                WriteResult(1, "Success {" + r.id + "}");
             }
             else
             {
@@ -250,29 +250,29 @@ namespace valbevo
 
                 if (r.status != "0")
                 {
-                    WriteIni(1003, r.message );
+                    WriteResult(1003, r.message );
                 }
                 else
                 {
-                    WriteIni(1, "Success {" + r.id + "}");
+                    WriteResult(1, "Success {" + r.id + "}");
                 }
             }
         }
 
-        private static void WriteIni(int i, string Message)
+        private static void WriteResult(int result, string meaning)
         {
-            g.WriteLog(Message);
+            g.WriteLog(meaning);
             // The reference must parse as an integer, since it names the result file and leads the
             // record.
-            int result2 = int.Parse(reference);
+            int refNo = int.Parse(reference);
             string write = DateTime.Now.ToString("hhmmssfff");
             // One file per reference, e.g. ref 192 writes in-sms-send-000000192.txt, so a later
             // result for the same reference replaces the earlier one.
-            TextWriter writer = new StreamWriter(g.filepath + "interface\\in-sms-send-" + result2.ToString("000000000") + ".txt");
-            string line = result2.ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  ") + DateTime.Now.ToString("HH:mm:ss  ") + "sms-send  result    ";
+            TextWriter writer = new StreamWriter(g.filepath + "interface\\in-sms-send-" + refNo.ToString("000000000") + ".txt");
+            string line = refNo.ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  ") + DateTime.Now.ToString("HH:mm:ss  ") + "sms-send  result    ";
             // The record takes "to" and "message" from the parameters, not the cleaned number or a
             // message built from continuation lines.
-            string item = "ref=" + result2.ToString() + "|result=" + i.ToString() + "|meaning=" + Message + "|to=" + p["to"] + "|message=" + p["message"].Replace('\r', ' ').Replace('\n', ' ') + "|";
+            string item = "ref=" + refNo.ToString() + "|result=" + result.ToString() + "|meaning=" + meaning + "|to=" + p["to"] + "|message=" + p["message"].Replace('\r', ' ').Replace('\n', ' ') + "|";
             // The length comes out as three digits then seven spaces, e.g. 57 gives "057" and
             // seven spaces.
             line += item.Length.ToString("000       ");
@@ -287,8 +287,8 @@ namespace valbevo
             // Any result other than 1 ends the process with that code, so a failed send in a batch
             // stops the remaining records, and the help and error paths never reach their return
             // statements.
-            if (i != 1)
-                Environment.Exit(i);
+            if (result != 1)
+                Environment.Exit(result);
         }
     }
 }
