@@ -64,7 +64,6 @@ namespace valbevo
             reference = "0";
             string from = "";
 
-            string satinpath = G.getExecutablePath();
             p = G.getParameters(args, parameters);
             string site = "";
             string name = "";
@@ -84,7 +83,6 @@ namespace valbevo
                 return 0;
             }
             g.write_header(password, p);
-            satinpath=p["path"] ;
             message = p["message"];
             username = p["id"];
             password = p["password"];
@@ -139,7 +137,6 @@ namespace valbevo
                         }
                         // Keys are written into the shared dictionary, so a key a record leaves
                         // out keeps the previous record's value.
-                        satinpath = p["path"];
                         message = p["message"];
                         username = p["id"];
                         password = p["password"];
@@ -183,13 +180,9 @@ namespace valbevo
                 mobile = mobile.Replace("-", "");
 
 
-                string result = "0";
-                
                 // "***" is the default password, meaning none was given.
                 if (password == "***")
                     password = "SMS_GATEWAY_PASSWORD";
-
-                Guid uuid = Guid.NewGuid();
 
 
                 var client = new RestClient();
@@ -198,7 +191,6 @@ namespace valbevo
                 var request = new RestRequest("http://portal.example/admin/sms-send-dev.php?", Method.POST);
                 request.AddHeader("Content-Type", "application/json");
 
-                Root R = new Root();
                 Root jsonRequest = new Root
                 {
                     action = "send",
@@ -209,11 +201,10 @@ namespace valbevo
                     reference = reference,
                     site = site,
                     text = message,
+                    // The date is local time in sortable form, yyyy-MM-ddTHH:mm:ss.
                     date = DateTime.Now.ToString("s")
                 };
-                string json = JsonConvert.SerializeObject(jsonRequest);
-                // The date is local time in sortable form, yyyy-MM-ddTHH:mm:ss.
-                request.AddJsonBody(new { action = "send", fromPhone = p["returnphone"], email = p["returnemail"], name = name, toPhone = mobile, reference = reference, site = site, text = message, date = DateTime.Now.ToString("s")});
+                request.AddJsonBody(jsonRequest);
 
                 var response = client.Execute(request);
 
@@ -265,7 +256,6 @@ namespace valbevo
             // The reference must parse as an integer, since it names the result file and leads the
             // record.
             int refNo = int.Parse(reference);
-            string write = DateTime.Now.ToString("hhmmssfff");
             // One file per reference, e.g. ref 192 writes in-sms-send-000000192.txt, so a later
             // result for the same reference replaces the earlier one.
             TextWriter writer = new StreamWriter(g.filepath + "interface\\in-sms-send-" + refNo.ToString("000000000") + ".txt");
