@@ -210,7 +210,8 @@ namespace valbevo
 
                 g.WriteLog(response.Content);
 
-                r = JsonConvert.DeserializeObject<Reply>(response.Content);
+                // An empty reply, as when the gateway can't be reached, counts as a failed one.
+                r = JsonConvert.DeserializeObject<Reply>(response.Content) ?? new Reply();
             }
 
             catch (Exception e)
@@ -237,7 +238,15 @@ namespace valbevo
                 var request = new RestRequest("http://portal.example/admin/notification.php?context=smsserver&message=sms:" + HttpUtility.UrlEncode(mobile) + "&text=" +HttpUtility.UrlEncode(message) + "&id=0&date=" + DateTime.Now.ToString("yyyy-MM-dd")+ "&email="+ HttpUtility.UrlEncode( p["returnemail"]) + "&phone=" + HttpUtility.UrlEncode(p["returnphone"])+"&name="+HttpUtility.UrlEncode(name)+"&ref="+HttpUtility.UrlEncode(reference)+"&site="+HttpUtility.UrlEncode(site), Method.GET);
                 var response = client.Execute(request);
                 Console.WriteLine(response.Content);
-                r = JsonConvert.DeserializeObject<Reply>(response.Content);
+                // An empty or unreadable reply is a refusal, with the error that explains it.
+                try
+                {
+                    r = JsonConvert.DeserializeObject<Reply>(response.Content) ?? new Reply { message = response.ErrorMessage ?? "empty reply" };
+                }
+                catch (JsonException e)
+                {
+                    r = new Reply { message = e.Message };
+                }
 
                 if (r.status != "0")
                 {

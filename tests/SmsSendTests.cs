@@ -48,7 +48,7 @@ public class SmsSendTests : IDisposable
         var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sms-send.exe") + "\" \"path=" + dir + "\" "
             + string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true };
         start.EnvironmentVariables["MONO_IOMAP"] = "all";
-        if (portal != null)
+        if (port != 0)
             start.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + port;
         using (var run = Process.Start(start))
         {
@@ -119,6 +119,13 @@ public class SmsSendTests : IDisposable
 
         Assert.Equal(1003 % 256, Run(out _, "id=office", "to=0400123456", "message=", "ref=6"));
         Assert.Contains("|result=1003|meaning=backup: no text to send|", Result(6));
+
+        // With the portal gone both replies are empty: the backup is still tried, and its failure is recorded.
+        portal.Kill();
+        portal.WaitForExit();
+        portal = null;
+        Assert.Equal(1003 % 256, Run(out _, "id=office", "to=0400123456", "message=Hello", "ref=7"));
+        Assert.Contains("|result=1003|", Result(7));
     }
 
     [Fact]
